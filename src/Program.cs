@@ -90,7 +90,7 @@ namespace amsiCodeScan
                         // too.
                         Console.WriteLine("Error al escanear la línea " + lineIndex);
                     }
-                    else if (result == AMSI_RESULT_DETECTED)
+                    else if (result >= AMSI_RESULT_DETECTED)
                     {
                         Console.WriteLine("Línea " + lineIndex + " detectada como maliciosa: " + line);
                         // Clearing after a hit means later lines are judged without the flagged

@@ -25,7 +25,7 @@ namespace amsiCodeScan
 
         private const int AMSI_RESULT_CLEAN = 0;
         private const int AMSI_RESULT_NOT_DETECTED = 1;
-        private const int AMSI_RESULT_DETECTED = unchecked((int)0x8000);
+        private const int AMSI_RESULT_DETECTED = 0x8000;
 
         static void Main(string[] args)
         {
